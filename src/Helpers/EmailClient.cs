@@ -24,7 +24,6 @@ using System.Dynamic;
 using System.Data;
 using System.Reflection;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using System.Net.Http;
@@ -33,6 +32,8 @@ using Talrenia.EmailNote.Helpers;
 using Talrenia.Common.Models;
 using Talrenia.Common.Email;
 using Talrenia.EmailNote.Data;
+using Talrenia.EmailNote.Models;
+using Talrenia.EmailNote.SMTP.OAuth;
 using Talrenia.Common;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using System.Linq;
@@ -767,12 +768,13 @@ namespace Talrenia.EmailNote.SMTP.Helpers
 
             List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
 
-            // Runs on the context's own connection, which must be a SqlConnection. It is opened
-            // when needed and not closed here, so it stays open for the context. The SQL text is
+            // Runs on the context's own connection, whatever its provider. It is opened when
+            // needed and not closed here, so it stays open for the context. The SQL text is
             // executed exactly as given.
-            SqlConnection con = (SqlConnection)db.Database.GetDbConnection();
-            using (SqlCommand command = new SqlCommand(sql, con))
+            System.Data.Common.DbConnection con = db.Database.GetDbConnection();
+            using (System.Data.Common.DbCommand command = con.CreateCommand())
             {
+                command.CommandText = sql;
                 if (con.State != ConnectionState.Open)
                     await con.OpenAsync();
 

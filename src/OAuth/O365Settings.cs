@@ -17,5 +17,14 @@ namespace Talrenia.EmailNote.SMTP.OAuth
         public string O365ClientSecret { get; set; }
         public string O365TenantID { get; set; }
         public string ReplySiteURL { get; set; }
+        /// <summary>
+        /// Replaces https://login.microsoftonline.com in the sign-in endpoints when set.
+        /// </summary>
+        public string O365LoginBaseURL { get; set; }
+        /// <summary>
+        /// Replace the provider's SMTP host and port when set.
+        /// </summary>
+        public string O365SmtpHostname { get; set; }
+        public int? O365SmtpPort { get; set; }
     }
 }

@@ -6,10 +6,11 @@ using System.Threading.Tasks;
 using MailKit.Net.Smtp;
 using Newtonsoft.Json;
 using Talrenia.EmailNote.Models;
+using Talrenia.EmailNote.Helpers.OAuth;
 
 namespace Talrenia.EmailNote.SMTP.OAuth
 {
-    public class OAuthHelper
+    public class OAuthHelper : IOAuthHelper
     {
         public static Dictionary<string, OAuthProvider> GetOAuthProviders()
         {
@@ -43,10 +44,24 @@ namespace Talrenia.EmailNote.SMTP.OAuth
                 oAuthProviderO365.TokenEndpoint = oAuthProviderO365.TokenEndpoint.Replace("/common", "/" + O365Settings.ConfigSettings.O365TenantID);
             }
 
+            // A login base URL and an SMTP host set in the settings point the provider at another
+            // sign-in service and mail server, under whose host name it is found too.
+            if (!string.IsNullOrWhiteSpace(O365Settings.ConfigSettings.O365LoginBaseURL))
+            {
+                oAuthProviderO365.AuthorizationEndpoint = oAuthProviderO365.AuthorizationEndpoint.Replace("https://login.microsoftonline.com", O365Settings.ConfigSettings.O365LoginBaseURL.TrimEnd('/'));
+                oAuthProviderO365.TokenEndpoint = oAuthProviderO365.TokenEndpoint.Replace("https://login.microsoftonline.com", O365Settings.ConfigSettings.O365LoginBaseURL.TrimEnd('/'));
+            }
+            if (!string.IsNullOrWhiteSpace(O365Settings.ConfigSettings.O365SmtpHostname))
+            {
+                oAuthProviderO365.SmtpHostname = O365Settings.ConfigSettings.O365SmtpHostname;
+                oAuthProviderO365.SmtpPort = O365Settings.ConfigSettings.O365SmtpPort ?? oAuthProviderO365.SmtpPort;
+            }
+
             dict.Add("outlook.office365.com", oAuthProviderO365);
             // Both hostnames map to the same instance, so either IMAP or SMTP host finds the
             // provider.
             dict.Add("smtp.office365.com", dict["outlook.office365.com"]);
+            dict.TryAdd(oAuthProviderO365.SmtpHostname, oAuthProviderO365);
 
             return dict;
         }
@@ -90,6 +105,16 @@ namespace Talrenia.EmailNote.SMTP.OAuth
                     return JsonConvert.DeserializeObject<OAuthErrorResponse>(body);
                 }
             }
+        }
+
+        Dictionary<string, IOAuthProvider> IOAuthHelper.GetOAuthProviders()
+        {
+            return GetOAuthProviders().ToDictionary(a => a.Key, a => (IOAuthProvider)a.Value, StringComparer.InvariantCultureIgnoreCase);
+        }
+
+        async Task<IOAuthResponse> IOAuthHelper.GetToken(IOAuthProvider provider, string code, bool refresh, string responseUrl)
+        {
+            return await GetToken((OAuthProvider)provider, code, refresh, responseUrl);
         }
 
         public class TryAuthenticationResult

@@ -1,9 +1,10 @@
 using Reinforced.Typings.Attributes;
+using Talrenia.EmailNote.Helpers.OAuth;
 
 namespace Talrenia.EmailNote.SMTP.OAuth
 {
     [TsInterface]
-    public class OAuthProvider
+    public class OAuthProvider : IOAuthProvider
     {
         public string Name { get; set; }
 

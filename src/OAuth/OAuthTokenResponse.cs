@@ -1,6 +1,8 @@
+using Talrenia.EmailNote.Helpers.OAuth;
+
 namespace Talrenia.EmailNote.SMTP.OAuth
 {
-    public class OAuthResponse
+    public class OAuthResponse : IOAuthResponse
     {
         public OAuthResponse()
         {
