@@ -142,28 +142,23 @@ namespace Talrenia.EmailNote.SMTP.Tests
         [Fact]
         public async Task XOAuth2LoginErrorsFlagTheSettingsUnlessRetryable()
         {
+            string olgaToken = await fixture.RefreshTokenFor("olga@localhost"), aliceToken = await fixture.RefreshTokenFor("alice@localhost");
             var refused = await fixture.AddSettings(s =>
             {
                 s.EmailSmtpHostname = "localhost";
                 s.EmailSmtpUsername = "someone-else@localhost";
+                s.EmailSmtpPassword = olgaToken;
                 s.AuthenticationProtocol = "OAUTH";
             });
-            refused.EmailSmtpPassword = await fixture.RefreshTokenFor("olga@localhost");
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var busy = await fixture.AddSettings(s =>
             {
                 s.EmailSmtpHostname = "localhost";
                 s.EmailSmtpPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+                s.EmailSmtpPassword = aliceToken;
                 s.AuthenticationProtocol = "OAUTH";
             });
-            await using (var scope = fixture.Scope())
-            {
-                var db = scope.ServiceProvider.GetRequiredService<EmailNoteDbContext>();
-                (await db.Set<EmailNoteUserSettings>().FindAsync(refused.IDEmailNoteUserSettings)).EmailSmtpPassword = refused.EmailSmtpPassword;
-                (await db.Set<EmailNoteUserSettings>().FindAsync(busy.IDEmailNoteUserSettings)).EmailSmtpPassword = await fixture.RefreshTokenFor("alice@localhost");
-                await db.SaveChangesAsync();
-            }
             var refusedEmail = await Queue(refused, "Refused");
             var busyEmail = await Queue(busy, "Busy");
 

@@ -1,4 +1,3 @@
-using Microsoft.EntityFrameworkCore;
 using Talrenia.EmailNote.Data;
 
 namespace Talrenia.Attachments.Common.Helpers
@@ -63,7 +62,7 @@ namespace Talrenia.Attachments.Common.Helpers
 
         public async Task<byte[]> DownloadAsync(TKey IDAttachment, bool throwIfMissing = true)
         {
-            IAttachment<TKey> attachment = await db.Attachment.FirstOrDefaultAsync(a => a.IDAttachment.Equals(IDAttachment));
+            IAttachment<TKey> attachment = await db.Attachment.FindAsync(IDAttachment);
             if (attachment == null && throwIfMissing)
                 throw new FileNotFoundException("Attachment not found", IDAttachment.ToString());
             return attachment?.FileData;

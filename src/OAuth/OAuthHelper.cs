@@ -48,8 +48,9 @@ namespace Talrenia.EmailNote.SMTP.OAuth
             // sign-in service and mail server, under whose host name it is found too.
             if (!string.IsNullOrWhiteSpace(O365Settings.ConfigSettings.O365LoginBaseURL))
             {
-                oAuthProviderO365.AuthorizationEndpoint = oAuthProviderO365.AuthorizationEndpoint.Replace("https://login.microsoftonline.com", O365Settings.ConfigSettings.O365LoginBaseURL.TrimEnd('/'));
-                oAuthProviderO365.TokenEndpoint = oAuthProviderO365.TokenEndpoint.Replace("https://login.microsoftonline.com", O365Settings.ConfigSettings.O365LoginBaseURL.TrimEnd('/'));
+                string loginBaseURL = O365Settings.ConfigSettings.O365LoginBaseURL.TrimEnd('/');
+                oAuthProviderO365.AuthorizationEndpoint = oAuthProviderO365.AuthorizationEndpoint.Replace("https://login.microsoftonline.com", loginBaseURL);
+                oAuthProviderO365.TokenEndpoint = oAuthProviderO365.TokenEndpoint.Replace("https://login.microsoftonline.com", loginBaseURL);
             }
             if (!string.IsNullOrWhiteSpace(O365Settings.ConfigSettings.O365SmtpHostname))
             {
