@@ -217,6 +217,8 @@ namespace Talrenia.EmailNote.SMTP.Tests
         [Fact]
         public async Task BackgroundSenderSendsPendingEmails()
         {
+            // A row whose login fails, queued first, must not stop the next row of the same pass.
+            await Queue(await fixture.AddSettings(s => s.EmailSmtpPassword = "wrong"), "Wrong password " + Guid.NewGuid());
             var settings = await fixture.AddSettings(s => { });
             string subject = "Background " + Guid.NewGuid();
             var queued = await Queue(settings, subject);

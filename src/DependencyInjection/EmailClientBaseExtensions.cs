@@ -32,7 +32,8 @@ namespace Talrenia.EmailNote.Mvc.DependencyInjection
     }
 
     /// <summary>
-    /// Sends the queued e-mails: each pass sends every PENDING queue row, then waits a while.
+    /// Sends the queued e-mails: each pass sends every PENDING queue row, each through a scope of its
+    /// own, then waits a while.
     /// </summary>
     public class EmailQueueSender<TKey> : BackgroundService where TKey : struct, IEquatable<TKey>
     {
@@ -53,22 +54,25 @@ namespace Talrenia.EmailNote.Mvc.DependencyInjection
             {
                 try
                 {
+                    List<TKey> pending;
                     using (IServiceScope scope = scopeFactory.CreateScope())
                     {
                         var db = scope.ServiceProvider.GetRequiredService<IEmailNoteDbContext<TKey>>();
-                        var client = scope.ServiceProvider.GetRequiredService<IEmailClient<TKey>>();
-                        List<TKey> pending = await db.EmailQueue.Where(a => a.Status == "PENDING").Select(a => a.IDEmailQueue).ToListAsync(stoppingToken);
+                        pending = await db.EmailQueue.Where(a => a.Status == "PENDING").Select(a => a.IDEmailQueue).ToListAsync(stoppingToken);
+                    }
 
-                        foreach (TKey id in pending)
+                    // Each row gets its own scope, so its own EmailClient, which logs in with that
+                    // row's settings.
+                    foreach (TKey id in pending)
+                    {
+                        try
                         {
-                            try
-                            {
-                                await client.SendEmail(id);
-                            }
-                            catch (Exception exception)
-                            {
-                                logger.LogError(exception);
-                            }
+                            using (IServiceScope scope = scopeFactory.CreateScope())
+                                await scope.ServiceProvider.GetRequiredService<IEmailClient<TKey>>().SendEmail(id);
+                        }
+                        catch (Exception exception)
+                        {
+                            logger.LogError(exception);
                         }
                     }
                 }
