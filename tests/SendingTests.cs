@@ -114,6 +114,26 @@ namespace Talrenia.EmailNote.SMTP.Tests
             Assert.Equal(("FAILURE", 3, "FAILURE"), (queue.Status, queue.Attempts, note.EmailNoteType));
         }
 
+        [Fact]
+        public async Task OneClientLogsInAgainAfterAFailedLoginAndForOtherSettings()
+        {
+            var wrong = await fixture.AddSettings(s => s.EmailSmtpPassword = "wrong");
+            var good = await fixture.AddSettings(s => { });
+            string subject = "Same client " + Guid.NewGuid();
+            var queued = new[] { await Queue(wrong, "Wrong first"), await Queue(good, subject), await Queue(wrong, "Wrong again") };
+
+            await using (var scope = fixture.Scope())
+            {
+                var client = scope.ServiceProvider.GetRequiredService<IEmailClient<int>>();
+                foreach (var row in queued)
+                    await client.SendEmail(row.IDEmailQueue);
+            }
+
+            Assert.NotNull(await fixture.ReceivedMail(subject));
+            var (_, third, _) = await Stored(queued[2], wrong.IDEmailNoteUserSettings);
+            Assert.Equal(("PENDING", 1), (third.Status, third.Attempts));
+        }
+
         /// <summary>
         /// An SMTP server that offers XOAUTH2 and answers every login with a temporary 454 error.
         /// </summary>

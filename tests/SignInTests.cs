@@ -60,6 +60,7 @@ namespace Talrenia.EmailNote.SMTP.Tests
         public async Task AuthenticateAnotherUsersRowReturnsToTheSettingsList()
         {
             var settings = await fixture.AddSettings(s => { s.UserName = "clerk"; s.EmailSmtpUsername = "clerk@localhost"; });
+            Assert.Equal(HttpStatusCode.NotFound, (await fixture.Get("/EmailServiceOAuth?code=x", "admin")).StatusCode);
 
             var toProvider = await fixture.Get($"/EmailServiceOAuth/Authenticate/{settings.IDEmailNoteUserSettings}", "admin");
 
@@ -68,6 +69,7 @@ namespace Talrenia.EmailNote.SMTP.Tests
             var back = await fixture.Client.GetAsync(toProvider.Headers.Location);
             var done = await fixture.Get(back.Headers.Location.ToString(), "admin");
             Assert.Equal("/EmailNoteUserSettings", done.Headers.Location.ToString());
+            Assert.Equal(HttpStatusCode.NotFound, (await fixture.Get(back.Headers.Location.ToString(), "admin")).StatusCode);
             Assert.Equal("clerk@localhost", (await Row(settings.IDEmailNoteUserSettings)).EmailAddress);
             Assert.Contains("clerk@localhost", await (await fixture.Get("/EmailNoteUserSettings", "admin")).Content.ReadAsStringAsync());
             Assert.Equal(HttpStatusCode.NotFound, (await fixture.Get("/EmailServiceOAuth/Authenticate/-1", "admin")).StatusCode);

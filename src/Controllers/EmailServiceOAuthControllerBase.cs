@@ -47,10 +47,16 @@ namespace Talrenia.EmailNote.SMTP.Controllers
 
 		public async Task<ActionResult> Index(string code, string state)
 		{
+			if (string.IsNullOrEmpty(state))
+				return NotFound();
+
 			var settings = await db.EmailNoteUserSettings.FirstOrDefaultAsync(a => a.Nonce == state);
 
 			if (settings == null)
 				return NotFound();
+
+			// A state value is good for one sign-in only.
+			settings.Nonce = null;
 
 			var provider = GetProvider();
 			OAuthResponse response = await OAuthHelper.GetToken(provider, code, false, GetResponseUrl());
@@ -121,7 +127,7 @@ namespace Talrenia.EmailNote.SMTP.Controllers
 
 			var provider = GetProvider();
 			string url = provider.AuthorizationEndpoint +
-				$"?client_id={provider.ClientId}&response_type=code&redirect_uri={GetResponseUrl()}&scope={provider.Scopes}&prompt=login&login_hint={settings.EmailSmtpUsername ?? ""}&state={settings.Nonce}";
+				$"?client_id={provider.ClientId}&response_type=code&redirect_uri={Uri.EscapeDataString(GetResponseUrl())}&scope={Uri.EscapeDataString(provider.Scopes)}&prompt=login&login_hint={Uri.EscapeDataString(settings.EmailSmtpUsername ?? "")}&state={settings.Nonce}";
 
 			Logger.WriteLogEntryDB(LogEntryErrorLevel.Information, "OAuthURL", url);
 			return Redirect(url);
@@ -154,7 +160,7 @@ namespace Talrenia.EmailNote.SMTP.Controllers
 			await db.SaveChangesAsync();
 
 			string url = provider.AuthorizationEndpoint +
-				$"?client_id={provider.ClientId}&response_type=code&redirect_uri={GetResponseUrl()}&scope={provider.Scopes}&prompt=login&login_hint={settings.EmailSmtpUsername ?? ""}&state={settings.Nonce}";
+				$"?client_id={provider.ClientId}&response_type=code&redirect_uri={Uri.EscapeDataString(GetResponseUrl())}&scope={Uri.EscapeDataString(provider.Scopes)}&prompt=login&login_hint={Uri.EscapeDataString(settings.EmailSmtpUsername ?? "")}&state={settings.Nonce}";
 
 			Logger.WriteLogEntryDB(LogEntryErrorLevel.Information, "OAuthURL", url);
 			return Redirect(url);

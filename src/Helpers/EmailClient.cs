@@ -381,11 +381,14 @@ namespace Talrenia.EmailNote.SMTP.Helpers
                         SplitEmailAddresses(email.email.BCCAddress, message.Bcc);
 
                         // The SMTP client is kept on the instance. Connecting and logging in
-                        // happen only for the first email this instance sends, using that email's
-                        // settings. Later calls reuse the same connection and login.
-                        if (smtpClient == null)
+                        // happen for the first email this instance sends, using that email's
+                        // settings. Later calls reuse the same connection and login only for the
+                        // same settings row, and only once that connect and login have succeeded.
+                        if (smtpClient == null || !smtpClientSettingsID.Equals(email.config.IDEmailNoteUserSettings))
                         {
+                            smtpClient?.Dispose();
                             smtpClient = new SmtpClient();
+                            smtpClientSettingsID = null;
                             // Uses port 25 when none is set. SecureSocketOptions.Auto lets MailKit
                             // choose between SSL and STARTTLS based on the port and what the
                             // server offers.
@@ -499,6 +502,8 @@ namespace Talrenia.EmailNote.SMTP.Helpers
                                     await smtpClient.AuthenticateAsync(email.config.EmailSmtpUsername, email.config.EmailSmtpPassword);
                                 }
                             }
+
+                            smtpClientSettingsID = email.config.IDEmailNoteUserSettings;
                         }
 
                         // Collects the attachments linked to this note through the same TableName
@@ -515,15 +520,17 @@ namespace Talrenia.EmailNote.SMTP.Helpers
                             byte[] file = null;
                             try
                             {
-                                // Download errors are swallowed and a null handler or a null
-                                // result leaves file empty. In those cases the attachment is
-                                // skipped and the email is still sent without it.
+                                // A null handler or a null result leaves file empty, and the
+                                // attachment is then skipped. A download error reaches the outer
+                                // catch and counts as a failed attempt, so the email is not sent
+                                // without it.
                                 IAttachments<TKey> iAttachments = attachmentDispatcher.GetIAttachments(attachment.a);
                                 if (iAttachments != null)
                                     file = await iAttachments.DownloadAsync(attachment.a.IDAttachment, false);
                             }
                             catch
                             {
+                                throw;
                             }
 
                             if (file != null)
@@ -586,10 +593,11 @@ namespace Talrenia.EmailNote.SMTP.Helpers
             }
             finally
             {
-                // Releases the semaphore and then removes it, so the shared dictionary does not
-                // grow with every queue ID that is processed.
-                myLock.Release();
+                // Removes the semaphore and then releases it, so the shared dictionary does not
+                // grow with every queue ID that is processed, and no later call can take this
+                // semaphore once a newer one stands for the same ID.
                 SendEmailLocks.TryRemove(IDEmailQueue, out _);
+                myLock.Release();
             }
         }
 
@@ -928,8 +936,15 @@ namespace Talrenia.EmailNote.SMTP.Helpers
 
         /// <summary>
         /// Created lazily by SendEmail, kept for the life of the instance and disposed in Dispose.
+        /// SendEmail replaces it when an email names other settings, or when the last connect or
+        /// login failed.
         /// </summary>
         protected SmtpClient smtpClient;
+        /// <summary>
+        /// The settings row that smtpClient is connected and logged in for; null until both have
+        /// succeeded.
+        /// </summary>
+        private TKey? smtpClientSettingsID;
         public void Dispose()
         {
             // Does nothing when SendEmail never opened a connection.
