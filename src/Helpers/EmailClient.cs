@@ -186,11 +186,9 @@ namespace Talrenia.EmailNote.SMTP.Helpers
             // SendEmail applies the same rule again at send time.
             message.FromAddress = configurationSettings.EmailAddress ?? configurationSettings.EmailSmtpUsername;
 
-            string hostName = configurationSettings.EmailSmtpHostname;
             // Builds a Message-ID from a 32-digit hex GUID and the SMTP host name, for example "<"
             // + 32 hex digits + "@" + hostname + ">".
-            string messageID = "<" + Guid.NewGuid().ToString("N") + "@" + hostName + ">";
-            message.MessageID = messageID;
+            message.MessageID = "<" + Guid.NewGuid().ToString("N") + "@" + configurationSettings.EmailSmtpHostname + ">";
 
             // The note, the attachment links and the queue row are committed together. If any step
             // throws, Commit is skipped and disposing the transaction rolls everything back.
@@ -215,8 +213,6 @@ namespace Talrenia.EmailNote.SMTP.Helpers
                     // Writes the new ID back into the caller's message, so a later call with the
                     // same object reuses the note instead of inserting it again.
                     message.IDEmailNote = mail.IDEmailNote;
-
-                    mail = null;
                 }
                 else
                 {
@@ -360,14 +356,14 @@ namespace Talrenia.EmailNote.SMTP.Helpers
                         Multipart multipart = new Multipart("mixed");
                         message.Body = multipart;
 
-                        TextPart bd; //message body
+                        TextPart body;
 
                         if (email.email.IsBodyHtml)
-                            bd = new TextPart("html") { Text = email.email.Body };
+                            body = new TextPart("html") { Text = email.email.Body };
                         else
-                            bd = new TextPart("plain") { Text = email.email.Body };
+                            body = new TextPart("plain") { Text = email.email.Body };
 
-                        multipart.Add(bd);
+                        multipart.Add(body);
 
                         //Make sure FROM is equal to Email address or SMTP Username. Not all SMTP servers require this to match.
                         email.email.FromAddress = email.config.EmailAddress ?? email.config.EmailSmtpUsername;
@@ -427,7 +423,7 @@ namespace Talrenia.EmailNote.SMTP.Helpers
                                         // Trailing slashes are trimmed from the reply site URL, so
                                         // a base ending in "/" still gives exactly one slash
                                         // before EmailServiceOAuth.
-                                        string oauthReplyURL = Talrenia.EmailNote.SMTP.OAuth.O365Settings.ConfigSettings.ReplySiteURL.TrimEnd('/') + "/EmailServiceOAuth";
+                                        string oauthReplyURL = O365Settings.ConfigSettings.ReplySiteURL.TrimEnd('/') + "/EmailServiceOAuth";
                                         // Exchanges the stored refresh token for a new token set
                                         // through the provider chosen by SMTP host name.
                                         IOAuthResponse creds = await OAuthHelper.GetToken(oauth, email.config.EmailSmtpPassword, true, oauthReplyURL);
@@ -518,20 +514,12 @@ namespace Talrenia.EmailNote.SMTP.Helpers
                         foreach (var attachment in attach)
                         {
                             byte[] file = null;
-                            try
-                            {
-                                // A null handler or a null result leaves file empty, and the
-                                // attachment is then skipped. A download error reaches the outer
-                                // catch and counts as a failed attempt, so the email is not sent
-                                // without it.
-                                IAttachments<TKey> iAttachments = attachmentDispatcher.GetIAttachments(attachment.a);
-                                if (iAttachments != null)
-                                    file = await iAttachments.DownloadAsync(attachment.a.IDAttachment, false);
-                            }
-                            catch
-                            {
-                                throw;
-                            }
+                            // A null handler or a null result leaves file empty, and the
+                            // attachment is then skipped. A download error reaches the outer catch
+                            // and counts as a failed attempt, so the email is not sent without it.
+                            IAttachments<TKey> iAttachments = attachmentDispatcher.GetIAttachments(attachment.a);
+                            if (iAttachments != null)
+                                file = await iAttachments.DownloadAsync(attachment.a.IDAttachment, false);
 
                             if (file != null)
                             {
@@ -553,7 +541,6 @@ namespace Talrenia.EmailNote.SMTP.Helpers
                                 }
 
                                 multipart.Add(attachmentPart);
-                                file = null;
                             }
                         }
 
@@ -565,8 +552,6 @@ namespace Talrenia.EmailNote.SMTP.Helpers
                         email.email.SentDate = DateTime.Now;
 
                         db.EmailQueue.Remove(email.queue);
-                        message = null;
-                        multipart = null;
                     }
                     catch (Exception exception)
                     {
@@ -648,8 +633,7 @@ namespace Talrenia.EmailNote.SMTP.Helpers
             string email = string.Join(",", emailAddress.Where(a => !string.IsNullOrWhiteSpace(a)));
             string CC = CCAddress != null ? string.Join(",", CCAddress.Where(a => !string.IsNullOrWhiteSpace(a))) : null;
             string BCC = BCCAddress != null ? string.Join(",", BCCAddress.Where(a => !string.IsNullOrWhiteSpace(a))) : null;
-            string ReplyTo = null;
-            return await TemplatedEmailRazor(email, configurationSettings, IDEmailTemplate, ViewBag, attachments, CC, BCC, ReplyTo);
+            return await TemplatedEmailRazor(email, configurationSettings, IDEmailTemplate, ViewBag, attachments, CC, BCC, null);
         }
 
         /// <summary>
