@@ -40,9 +40,7 @@ namespace Talrenia.EmailNote.SMTP.Controllers
 
 		OAuthProvider GetProvider()
 		{
-			var providers = OAuthHelper.GetOAuthProviders();
-			var provider = providers["outlook.office365.com"];
-			return provider;
+			return OAuthHelper.GetOAuthProviders()["outlook.office365.com"];
 		}
 
 		public async Task<ActionResult> Index(string code, string state)
@@ -63,11 +61,10 @@ namespace Talrenia.EmailNote.SMTP.Controllers
 
 			if (response is OAuthTokenResponse token)
 			{
-				var handler = new JwtSecurityTokenHandler();
-				var tokenS = handler.ReadJwtToken(token.access_token);
+				var jwt = new JwtSecurityTokenHandler().ReadJwtToken(token.access_token);
 
-				string email = tokenS.Claims.Where(a => a.Type == "upn").Select(a => a.Value).FirstOrDefault();
-				string name = tokenS.Claims.Where(a => a.Type == "name").Select(a => a.Value).FirstOrDefault();
+				string email = jwt.Claims.Where(a => a.Type == "upn").Select(a => a.Value).FirstOrDefault();
+				string name = jwt.Claims.Where(a => a.Type == "name").Select(a => a.Value).FirstOrDefault();
 
 				settings.AuthenticationProtocol = "OAUTH";
 				settings.AuthenticationError = false;
@@ -123,7 +120,7 @@ namespace Talrenia.EmailNote.SMTP.Controllers
 				return NotFound();
 
 			settings.Nonce = Guid.NewGuid().ToString();
-			await db.SaveChangesAsync(default);
+			await db.SaveChangesAsync();
 
 			var provider = GetProvider();
 			string url = provider.AuthorizationEndpoint +
